@@ -38,7 +38,7 @@ namespace RyExportLibrary.Exporters
 
             // Once the store holds MaxItems attachments, new URLs are skipped and left unchanged
             // while already stored ones are still reused.
-            if (!(attachments.Count < Limits.MaxItems())) return null;
+            if (!(attachments.Count < ExportLimits.AttachmentLimit())) return null;
 
             // A failed download is counted and logged, then returns null so the export can
             // continue.

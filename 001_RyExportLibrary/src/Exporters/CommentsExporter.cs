@@ -123,7 +123,7 @@ namespace RyExportLibrary.Exporters
 
             long pageSize = 25;
             // The page size is the item limit, overriding the default of 25.
-            pageSize = Limits.MaxItems();
+            pageSize = ExportLimits.ItemLimit();
 
             long skip = 0;
             long pageNumber = 1;

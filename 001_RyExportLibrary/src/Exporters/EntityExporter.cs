@@ -14,7 +14,7 @@ namespace RyExportLibrary.Exporters
             var displayName = $"Entity '{entityName}'";
 
             long pageSize = 50;
-            pageSize = E.H();    
+            pageSize = ExportLimits.ItemLimit();    
     
             // The altered name feeds only the page title and error messages; file names were
             // already built from the plain name above.

@@ -82,7 +82,7 @@ namespace RyExportLibrary.Exporters
                         foreach (JToken task in tasks.Children())
                         {
                             count++;
-                            if (count > EvaluationLimit.ItemLimit())
+                            if (count > ExportLimits.ItemLimit())
                             {
                                 // The old subject is kept after the prefix, so the task can still
                                 // be recognised on the board page.
@@ -123,7 +123,7 @@ namespace RyExportLibrary.Exporters
             var pageSize = 1000L;
             // Overwrites the default above, so the page size always equals the evaluation item
             // limit.
-            pageSize = (long)EvaluationLimit.ItemLimit(); // Max Items per page call
+            pageSize = (long)ExportLimits.ItemLimit(); // Max Items per page call
 
             var skip = 0L;
             var pageNumber = 1L;
@@ -264,7 +264,7 @@ namespace RyExportLibrary.Exporters
             var spaceFileNameBaseWithoutPageNumber = $"{channelTypeTitleCase}_{channel.UniqueNickname}_{spaceNameTitleCase}";
             var channelAndSpaceDisplayName = $"{channelTypeTitleCase} '{channel.UniqueNickname}' {spaceNameTitleCase}";
             var pageSize = 1000L;
-            pageSize = (long)EvaluationLimit.ItemLimit();
+            pageSize = (long)ExportLimits.ItemLimit();
             var skip = 0L;
             var pageNumber = 1L;
             var morePages = true;

@@ -34,9 +34,9 @@ namespace RyExportLibrary.Exporters
                 foreach (var task in category.Tasks.Results)
                 {
                     categoryTaskCount++;
-                    if (categoryTaskCount > EvaluationLimit.ItemLimit())  // Limit for evaluation version
+                    if (categoryTaskCount > ExportLimits.ItemLimit())  // Limit for evaluation version
                     {
-                        outputLog.Add($"{logPrefix}➤ EVALUATION VERSION: Limited to {(int)EvaluationLimit.ItemLimitForDisplay()} tasks");
+                        outputLog.Add($"{logPrefix}➤ EVALUATION VERSION: Limited to {(int)ExportLimits.ItemLimit()} tasks");
                         break;
                     }
 

@@ -64,7 +64,7 @@ namespace RyExportLibrary.Helpers
             // Sets a static target folder that Markdown image downloads use. It has to happen
             // before Render, and it is shared across converters.
             ImageDownloadingMarkdownExtension.SetAttachmentExportPath(htmlExportPath.MediaChild());
-            string text = stubble.Render(template, obj);
+            string text = stubble.Render(template, RenderMarkdown.AddRenderedMarkdown(obj));
             return TextFileWriter.WriteTextFile(htmlExportPath, outputFilename, text);
         }
 

@@ -78,13 +78,13 @@ namespace RyverExporter.Exporters
 
             // Each converter loads its own mustache template by file name, resolved against
             // templatePath and this assembly.
-            infoConverter = new JsonToHtmlTemplatedConverter(Assembly.GetExecutingAssembly(), templatePath, "ryver_info_template.mustache");
-            topicsConverter = new JsonToHtmlTemplatedConverter(Assembly.GetExecutingAssembly(), templatePath, "ryver_topics_template.mustache");
-            chatsConverter = new JsonToHtmlTemplatedConverter(Assembly.GetExecutingAssembly(), templatePath, "ryver_chats_template.mustache");
-            taskBoardConverter = new JsonToHtmlTemplatedConverter(Assembly.GetExecutingAssembly(), templatePath, "ryver_taskboard_template.mustache");
-            taskConverter = new JsonToHtmlTemplatedConverter(Assembly.GetExecutingAssembly(), templatePath, "ryver_task_template.mustache");
-            commentsConverter = new JsonToHtmlTemplatedConverter(Assembly.GetExecutingAssembly(), templatePath, "ryver_comments_template.mustache");
-            attachmentsListConverter = new JsonToHtmlTemplatedConverter(Assembly.GetExecutingAssembly(), templatePath, "ryver_attachments_template.mustache");
+            infoConverter = new JsonToHtmlTemplatedConverter(Assembly.GetExecutingAssembly(), templatePath, "ryver_info_template.mustache", TemplateLocation.FileSystem);
+            topicsConverter = new JsonToHtmlTemplatedConverter(Assembly.GetExecutingAssembly(), templatePath, "ryver_topics_template.mustache", TemplateLocation.FileSystem);
+            chatsConverter = new JsonToHtmlTemplatedConverter(Assembly.GetExecutingAssembly(), templatePath, "ryver_chats_template.mustache", TemplateLocation.FileSystem);
+            taskBoardConverter = new JsonToHtmlTemplatedConverter(Assembly.GetExecutingAssembly(), templatePath, "ryver_taskboard_template.mustache", TemplateLocation.FileSystem);
+            taskConverter = new JsonToHtmlTemplatedConverter(Assembly.GetExecutingAssembly(), templatePath, "ryver_task_template.mustache", TemplateLocation.FileSystem);
+            commentsConverter = new JsonToHtmlTemplatedConverter(Assembly.GetExecutingAssembly(), templatePath, "ryver_comments_template.mustache", TemplateLocation.FileSystem);
+            attachmentsListConverter = new JsonToHtmlTemplatedConverter(Assembly.GetExecutingAssembly(), templatePath, "ryver_attachments_template.mustache", TemplateLocation.FileSystem);
         }
 
         #region export methods
@@ -107,7 +107,7 @@ namespace RyverExporter.Exporters
             progressOutputLog.Add("Exporting Ryver shared collaboration data");
             progressOutputLog.Add("Start time: " + DateTime.Now.ToLongTimeString() + ", " + DateTime.Now.ToLongDateString());
             progressOutputLog.AddBlankLine();
-            progressOutputLog.Add("➤ EVALUATION VERSION: Exports are limited to " + E.G() + " items or 2 pages, in each team, forum, or chat channel");
+            progressOutputLog.Add("➤ EVALUATION VERSION: Exports are limited to " + (int)ExportLimits.ItemLimit() + " items or 2 pages, in each team, forum, or chat channel");
             progressOutputLog.Add("➤ Please visit https://www.vendor.example/ to purchase a licensed version");
             duration.Start();
             // The error counter, statistics and attachment library are process-wide. They must be
@@ -646,7 +646,7 @@ namespace RyverExporter.Exporters
             Channel[] forums = ryverInfo?.Data?.Forums;
             var forumsJsonBase = rootJsonExportPath.Child("Forums");
             var forumsHtmlBase = rootHtmlExportPath.Child("Forums");
-            await ExportChannelsAsync(api, forums, ChannelType.FORUM, forumsJsonBase, forumsHtmlBase);
+            await ExportChannelsAsync(api, forums, ChannelType.Forum, forumsJsonBase, forumsHtmlBase);
         }
 
         private async Task ExportTeams(RyverApi api, RyverInfo ryverInfo)
@@ -654,7 +654,7 @@ namespace RyverExporter.Exporters
             Channel[] teams = ryverInfo?.Data?.Teams;
             var teamsJsonBase = rootJsonExportPath.Child("Teams");
             var teamsHtmlBase = rootHtmlExportPath.Child("Teams");
-            await ExportChannelsAsync(api, teams, ChannelType.TEAM, teamsJsonBase, teamsHtmlBase);
+            await ExportChannelsAsync(api, teams, ChannelType.Team, teamsJsonBase, teamsHtmlBase);
         }
 
         private async Task ExportChannelsAsync(
@@ -738,10 +738,10 @@ namespace RyverExporter.Exporters
             // returned. A channel that throws part way is not counted.
             switch (channelType)
             {
-                case ChannelType.TEAM:
+                case ChannelType.Team:
                     RunStatistics.CurrentInstance.Teams++;
                     break;
-                case ChannelType.FORUM:
+                case ChannelType.Forum:
                     RunStatistics.CurrentInstance.Forums++;
                     break;
                 // Only TEAM and FORUM reach this method. Any other type is counted as an error

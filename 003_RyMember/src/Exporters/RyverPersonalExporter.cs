@@ -108,7 +108,7 @@ namespace RyMember.Exporters
             this.progressOutputLog.Add("Start time: " + DateTime.Now.ToLongTimeString() + ", " + DateTime.Now.ToLongDateString());
             this.progressOutputLog.AddBlankLine();
             {
-                progressOutputLog.Add("➤ EVALUATION VERSION: Exports are limited to " + E.G() + " items or 2 pages, in each area");
+                progressOutputLog.Add("➤ EVALUATION VERSION: Exports are limited to " + (int)ExportLimits.ItemLimit() + " items or 2 pages, in each area");
                 progressOutputLog.Add("➤ Please visit https://www.vendor.example/ to purchase a licensed version");
             }
             this.duration.Start();

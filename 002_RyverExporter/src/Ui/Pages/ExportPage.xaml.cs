@@ -49,7 +49,7 @@ namespace RyverExporter.Ui.Pages
             Output.AddBlankLine();
 
             // The limit is truncated to an integer for display.
-            Output.Add("➤ EVALUATION VERSION: Exports are limited to " + (int)Functions.GetEvaluationLimit() + " items or 2 pages, in each team, forum, or chat channel");
+            Output.Add("➤ EVALUATION VERSION: Exports are limited to " + (int)ExportLimits.ItemLimit() + " items or 2 pages, in each team, forum, or chat channel");
             Output.Add("➤ Please visit https://www.vendor.example/ to purchase a licensed version");
             Output.AddBlankLine();
 

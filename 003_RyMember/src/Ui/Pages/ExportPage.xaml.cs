@@ -46,7 +46,7 @@ namespace RyMember.Ui.Pages
             Output.AddBlankLine();
 
             // The value is cast to int for display.
-            Output.Add($"➤ EVALUATION VERSION: Exports are limited to {(int)E.G()} items or 2 pages, in each area");
+            Output.Add($"➤ EVALUATION VERSION: Exports are limited to {(int)ExportLimits.ItemLimit()} items or 2 pages, in each area");
             Output.Add("➤ Please visit https://www.vendor.example/ to purchase a licensed version");
 
             Output.AddBlankLine();
