@@ -36,7 +36,7 @@ namespace RyExportLibrary.Exporters
             var existingAttachment = attachments.FindExisting(originalUrl, mediaExportPath.RelativeFilePath);
             if (existingAttachment.HasValue) return existingAttachment.Value;
 
-            // Once the store holds MaxItems attachments, new URLs are skipped and left unchanged
+            // Once the store holds AttachmentLimit attachments, new URLs are skipped and left unchanged
             // while already stored ones are still reused.
             if (!(attachments.Count < ExportLimits.AttachmentLimit())) return null;
 
