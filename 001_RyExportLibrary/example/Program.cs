@@ -51,7 +51,9 @@ public static class Program
         ryverInfoObj["optionExportAttachments"] = true;
         JsonWriterAndConverter.WriteJsonAndConvertToHtml(ryverInfoObj, jsonRoot, htmlRoot, "RyverInfo", Converter("info"));
 
-        var comments = Converter("comments");
+        // Each converter reads its template once and serves every team, as in the apps.
+        var (chats, topics, taskBoard, task, comments) =
+            (Converter("chats"), Converter("topics"), Converter("taskboard"), Converter("task"), Converter("comments"));
         foreach (var team in ryverInfo.Data.Teams)
         {
             log.AddBlankLine();
@@ -59,11 +61,11 @@ public static class Program
             var teamJson = jsonRoot.Child("Teams").Child(team.UniqueNickname);
             var teamHtml = htmlRoot.Child("Teams").Child(team.UniqueNickname);
             await ChannelExporter.ExportChatsAndUpdateProgressLog(api, team, ChannelType.Team, teamJson, teamHtml, "  ", log,
-                parameters, producerNotice, Converter("chats"), comments);
+                parameters, producerNotice, chats, comments);
             await ChannelExporter.ExportTopicsAndUpdateProgressLog(api, team, ChannelType.Team, teamJson, teamHtml, "  ", log,
-                parameters, producerNotice, Converter("topics"), comments);
+                parameters, producerNotice, topics, comments);
             await ChannelExporter.ExportTasksAndUpdateProgressLog(api, team, ChannelType.Team, teamJson, teamHtml, "Tasks", log,
-                parameters, producerNotice, Converter("taskboard"), Converter("task"), comments);
+                parameters, producerNotice, taskBoard, task, comments);
         }
 
         AttachmentsListWriter.WriteAndConvert(jsonRoot, htmlRoot, "AttachmentsList", Converter("attachments"), displayName,
