@@ -34,7 +34,7 @@ namespace RyExportLibrary.Tests
             var log = new ProgressOutput();
             var html = HtmlExportPath.CreateRootExportPath(Repo.NewTempFolder());
 
-            JsonWriterAndConverter.WriteExceptionFile("Team 'a' Chats", "Title", "Page 2 cannot be exported", new Exception("boom"), html, "Team_a_Chats_002", log);
+            JsonWriterAndConverter.WriteExceptionFile("Team 'R&D' Chats", "Title", "Page 2 cannot be exported", new Exception("boom"), html, "Team_a_Chats_002", log);
             JsonWriterAndConverter.WriteExceptionFile("Team 'a' Tasks", "Title", "No Tasks found", new Exception("404"), html, "Team_a_Tasks", log, isWarning: false);
 
             Assert.Equal(1, ErrorCounter.Count);
@@ -42,7 +42,9 @@ namespace RyExportLibrary.Tests
             Assert.Contains("⚠ Page 2 cannot be exported\n  boom\n", log.LogText);
             Assert.Contains("No Tasks found\n  404\n", log.LogText);
             Assert.DoesNotContain("⚠ No Tasks found", log.LogText);
-            Assert.Contains("boom", File.ReadAllText(Path.Combine(html.FilePath, "_ERROR_Team_a_Chats_002.html")));
+            var page = File.ReadAllText(Path.Combine(html.FilePath, "_ERROR_Team_a_Chats_002.html"));
+            Assert.Contains("boom", page);
+            Assert.Contains("<p>Team &#39;R&amp;D&#39; Chats</p>", page);
             Assert.True(File.Exists(Path.Combine(html.FilePath, "_ERROR_Team_a_Tasks.html")));
         }
 
@@ -75,6 +77,7 @@ namespace RyExportLibrary.Tests
             Assert.True(Directory.Exists(Path.Combine(root, "Teams", "my team", "Media")));
             Assert.Equal("Teams/my%20team/Media/a%20b.png", media.UriForFileRelativeToRoot("a b.png"));
             Assert.Equal("Media/a%20b.png", MediaExportPath.UriForFileRelativeToParent("a b.png"));
+            Assert.Equal("Teams/my%20team/50%25/100%25%23%3F.png", team.Child("50%").UriForFileRelativeToRoot("100%#?.png"));
             Assert.Throws<ArgumentException>(() => team.Child(" "));
         }
 

@@ -4,6 +4,7 @@ using Stubble.Core;
 using Stubble.Core.Builders;
 using System;
 using System.IO;
+using System.Net;
 using System.Reflection;
 using System.Text;
 
@@ -74,18 +75,18 @@ namespace RyExportLibrary.Helpers
             var htmlBuilder = new StringBuilder(2048);
             htmlBuilder.Append("<html>");
             htmlBuilder.Append("<head>");
-            // Title, name, message and exception text are inserted without HTML encoding.
-            htmlBuilder.Append("  <title>" + title + "</title>");
+            // Title, name, message and exception text are HTML-encoded, since they can hold remote data.
+            htmlBuilder.Append("  <title>" + WebUtility.HtmlEncode(title) + "</title>");
             htmlBuilder.Append("</head>");
             htmlBuilder.Append("<body>");
-            htmlBuilder.Append("<h1>" + title + "</h1>");
-            htmlBuilder.Append("<p>" + channelAndSpaceDisplayName + "</p>");
-            htmlBuilder.Append("<p style=\"color:red\">" + message + "</p>");
+            htmlBuilder.Append("<h1>" + WebUtility.HtmlEncode(title) + "</h1>");
+            htmlBuilder.Append("<p>" + WebUtility.HtmlEncode(channelAndSpaceDisplayName) + "</p>");
+            htmlBuilder.Append("<p style=\"color:red\">" + WebUtility.HtmlEncode(message) + "</p>");
             if (e != null)
             {
                 htmlBuilder.Append("<p>Exception details:</p>");
-                htmlBuilder.Append("<p><pre>" + e.Message + "</pre></p>");
-                htmlBuilder.Append("<p><pre>" + e.ToString() + "</pre></p>");
+                htmlBuilder.Append("<p><pre>" + WebUtility.HtmlEncode(e.Message) + "</pre></p>");
+                htmlBuilder.Append("<p><pre>" + WebUtility.HtmlEncode(e.ToString()) + "</pre></p>");
             }
             htmlBuilder.Append("</body>");
             htmlBuilder.Append("</html>");

@@ -153,7 +153,7 @@ namespace RyExportLibrary.Models
 
         protected static string UrlEncode(string s)
         {
-            return Uri.EscapeUriString(s);
+            return Uri.EscapeDataString(s);
         }
     }
 }
