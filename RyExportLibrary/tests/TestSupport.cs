@@ -17,7 +17,7 @@ namespace RyExportLibrary.Tests
     static class Repo
     {
         public static readonly string Root = FindRoot();
-        public static readonly string Templates = Path.Combine(Root, "002_RyverExporter", "src", "assets", "templates");
+        public static readonly string Templates = Path.Combine(Root, "RyverExporter", "src", "assets", "templates");
 
         static string FindRoot()
         {

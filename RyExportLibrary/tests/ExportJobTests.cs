@@ -109,7 +109,7 @@ namespace RyExportLibrary.Tests
             var run = new ExportRun();
             await EntityExporter.ExportSkipPagedEntity(run.Json.Child("Roles"), null, null, "roles", "Roles", "", run.Api, run.Log, "  ", Notice);
             await EntityExporter.ExportSkipPagedEntity(run.Json.Child("UserNotifications"), run.Html.Child("UserNotifications"),
-                Repo.Converter("usernotifications", Path.Combine(Repo.Root, "003_RyMember", "src", "assets", "templates")),
+                Repo.Converter("usernotifications", Path.Combine(Repo.Root, "RyMember", "src", "assets", "templates")),
                 "userNotifications", "UserNotifications", "user", run.Api, run.Log, "  ", Notice);
 
             Assert.Equal(new[] { "1", "2", "3" }, Ids(run.JsonFile("Roles", "Entity_Roles_001.json")));
