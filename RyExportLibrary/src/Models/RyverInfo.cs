@@ -97,9 +97,9 @@ public class Channel
     /// Null Tabs allows every tab. Otherwise the argument is lower-cased before the lookup, so the
     /// stored tab names are expected in lower case.
     /// </summary>
-    public bool TabEnabled(string v)
+    public bool TabEnabled(string tabName)
     {
         if (Tabs is null) return true;
-        return Tabs.Contains(v.ToLower());
+        return Tabs.Contains(tabName.ToLower());
     }
 }

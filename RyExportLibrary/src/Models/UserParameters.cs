@@ -159,9 +159,9 @@ public class UserParameters : INotifyPropertyChanged
 
     // normally we would be case insensitive, but the result has to be presented a certain, way
     // space title case might give you the wrong result, such as FooBar becoming Foobar
-    private static string UppercaseFirstLetters(string c)
+    private static string UppercaseFirstLetters(string text)
     {
-        var value = new StringBuilder(c);
+        var value = new StringBuilder(text);
         char lastChar = ' ';
         for (int i = 0; i < value.Length; i++)
         {

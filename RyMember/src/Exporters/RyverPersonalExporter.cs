@@ -193,21 +193,21 @@ namespace RyMember.Exporters
             if (isNotAuthorised)
             {
                 exportMessage = "Not authorised";
-                string authType = string.Empty;
+                string userCheckMessage = string.Empty;
                 if (userParameters.AuthWithCookies)
                 {
-                    authType = "Please check you have provided session cookies from a currently logged in Ryver session. ";
+                    userCheckMessage = "Please check you have provided session cookies from a currently logged in Ryver session. ";
                 }
                 else
                 {
-                    authType = "Please check your username and password. ";
+                    userCheckMessage = "Please check your username and password. ";
                 }
 
                 progressOutputLog.AddBlankLine();
                 progressOutputLog.Add("⚠ " + exportMessage);
-                progressOutputLog.Add(authType);
+                progressOutputLog.Add(userCheckMessage);
 
-                System.Windows.MessageBox.Show(parentWindow, exportMessage + "\n" + authType, productName + ": Unauthorised", MessageBoxButton.OK, MessageBoxImage.Exclamation);
+                System.Windows.MessageBox.Show(parentWindow, exportMessage + "\n" + userCheckMessage, productName + ": Unauthorised", MessageBoxButton.OK, MessageBoxImage.Exclamation);
             }
             else if (ErrorCounter.Count == 0)
             {
@@ -672,14 +672,14 @@ namespace RyMember.Exporters
             this.progressOutputLog.AddBlankLine();
             this.progressOutputLog.Add("Exporting user notifications");
 
-            var apiSuffix = "userNotifications";
-            var jsonFileSuffix = "UserNotifications";
-            var jsonLabelSuffix = "user";
-            var userNotificationsJsonPath = this.rootJsonExportPath.Child(jsonFileSuffix);
-            var userNotificationsHtmlPath = this.rootHtmlExportPath.Child(jsonFileSuffix);
+            var entityUrlPart = "userNotifications";
+            var entityName = "UserNotifications";
+            var entityExpandFields = "user";
+            var userNotificationsJsonPath = this.rootJsonExportPath.Child(entityName);
+            var userNotificationsHtmlPath = this.rootHtmlExportPath.Child(entityName);
             // Notifications are fetched through the skip-paged entity exporter. Their files go
             // under a "UserNotifications" folder in both the json and html trees.
-            await EntityExporter.ExportSkipPagedEntity(userNotificationsJsonPath, userNotificationsHtmlPath, this.userNotificationConverter, apiSuffix, jsonFileSuffix, jsonLabelSuffix, api, this.progressOutputLog, "  ", LocaleStrings.ProducerNotice);
+            await EntityExporter.ExportSkipPagedEntity(userNotificationsJsonPath, userNotificationsHtmlPath, this.userNotificationConverter, entityUrlPart, entityName, entityExpandFields, api, this.progressOutputLog, "  ", LocaleStrings.ProducerNotice);
 
             this.progressOutputLog.AddBlankLine();
             this.progressOutputLog.Add("Finished exporting user notifications");

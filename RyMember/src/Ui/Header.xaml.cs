@@ -53,18 +53,18 @@ namespace RyMember.Ui
             disabledBackground = HeaderGrid.Background;
         }
 
-        internal void Init(AuthPage a, ExportPage e,
+        internal void Init(AuthPage authPage, ExportPage exportPage,
            NavigationService nav, Uri userGuideUri, string version)
         {
-            _authPage = a;
-            _exportPage = e;
+            _authPage = authPage;
+            _exportPage = exportPage;
             _nav = nav;
             _userGuideUri = userGuideUri;
             Version = version;
 
             // Only records the highlighted page. Button colours change on the first call to
             // HighlightPage, Disable or Enable.
-            _highlightedPage = a;
+            _highlightedPage = authPage;
         }
 
         private void OnPropertyChanged([CallerMemberName] string propertyName = null)

@@ -17,8 +17,8 @@ namespace RyMember.Ui
     public partial class RyMemberWindow : Window
     {
         private readonly UserParameters userParameters;
-        private readonly AuthPage page1;
-        private readonly ExportPage page2;
+        private readonly AuthPage authPage;
+        private readonly ExportPage exportPage;
 
         public RyMemberWindow()
         {
@@ -31,16 +31,16 @@ namespace RyMember.Ui
 
             // Built first because AuthPage takes it as its next page. A null next page hides Next
             // on the export page. The two actions lock the header for the length of an export.
-            page2 = new ExportPage(userParameters, null, () => Header.Disable(), () => Header.Enable());
-            page1 = new AuthPage(userParameters, page2);
+            exportPage = new ExportPage(userParameters, null, () => Header.Disable(), () => Header.Enable());
+            authPage = new AuthPage(userParameters, exportPage);
 
             //Requires .Net 4.7.2. See https://github.com/dotnet/wpf/issues/111
             var version = Versions.GetMajorMinorVersion(Assembly.GetExecutingAssembly());
 
-            this.Header.Init(page1, page2,
+            this.Header.Init(authPage, exportPage,
                 NavigationFrame.NavigationService, GetUserGuideUri(), version);
 
-            NavigationFrame.Navigate(page1);
+            NavigationFrame.Navigate(authPage);
         }
 
         private void ConfigureParametersForPersonalDataOnly()

@@ -12,7 +12,7 @@ namespace RyverExporter.Exporters
     internal static class AllEntityExporter
     {
         // list of all paths and descriptions for objects we can export
-        private static readonly string[][] getEntityList =
+        private static readonly string[][] entityRecords =
         {
             new [] { "activities", "Activities", ""},
             new [] { "commands", "Commands", "createUser,modifyUser,integration"},
@@ -45,16 +45,16 @@ namespace RyverExporter.Exporters
         {
             outputLog.AddBlankLine();
             // The count is the table length, 23 with the records above.
-            outputLog.Add($"Exporting {getEntityList.Length} entities");
+            outputLog.Add($"Exporting {entityRecords.Length} entities");
             outputLog.AddBlankLine();
-            foreach (var getEntityArr in getEntityList)
+            foreach (var entityRecord in entityRecords)
             {
                 // A malformed record is only logged; the indexing below still runs, so fewer than
                 // three entries throws IndexOutOfRangeException and stops the export.
-                if (getEntityArr.Length != 3) outputLog.Add($"Internal issue - found {getEntityArr.Length} entries in a entity resource record");
-                var pagedEntityPath = getEntityArr[0];
-                var outputPath      = getEntityArr[1];
-                var specialExpand   = getEntityArr[2];
+                if (entityRecord.Length != 3) outputLog.Add($"Internal issue - found {entityRecord.Length} entries in a entity resource record");
+                var pagedEntityPath = entityRecord[0];
+                var outputPath      = entityRecord[1];
+                var specialExpand   = entityRecord[2];
                 outputLog.Add($"  {outputPath}");
                 // Records are exported one at a time in table order, each awaited before the next
                 // begins, and an exception from one record ends the whole loop.

@@ -60,18 +60,18 @@ namespace RyverExporter.Ui
             disabledBackground = HeaderGrid.Background;
         }
 
-        internal void Init(WelcomePage w, OptionsPage o, AuthPage a, ExportPage e, NavigationService nav, Uri userGuideUri, string version)
+        internal void Init(WelcomePage welcomePage, OptionsPage optionsPage, AuthPage authPage, ExportPage exportPage, NavigationService nav, Uri userGuideUri, string version)
         {
-            _welcomePage = w;
-            _optionsPage = o;
-            _authPage = a;
-            _exportPage = e;
+            _welcomePage = welcomePage;
+            _optionsPage = optionsPage;
+            _authPage = authPage;
+            _exportPage = exportPage;
             _nav = nav;
             _userGuideUri = userGuideUri;
             Version = version;
             // This matches the window navigating to the welcome page first. Button colours are not
             // applied until HighlightPage, Disable or Enable runs.
-            _highlightedPage = w;
+            _highlightedPage = welcomePage;
         }
 
         private void OnPropertyChanged([CallerMemberName] string propertyName = null)

@@ -19,10 +19,10 @@ namespace RyverExporter.Ui
     public partial class RyExportWindow : Window
     {
         private readonly UserParameters userParameters;
-        private readonly WelcomePage page1;
-        private readonly OptionsPage page2;
-        private readonly AuthPage page3;
-        private readonly ExportPage page4;
+        private readonly WelcomePage welcomePage;
+        private readonly OptionsPage optionsPage;
+        private readonly AuthPage authPage;
+        private readonly ExportPage exportPage;
 
         public RyExportWindow()
         {
@@ -31,17 +31,17 @@ namespace RyverExporter.Ui
             // Pages are built last to first because each constructor takes its successor. The
             // export page has no successor, so Next is hidden there. The two callbacks lock and
             // unlock the header around an export.
-            page4 = new ExportPage(userParameters, null, () => Header.Disable(), () => Header.Enable());
-            page3 = new AuthPage(userParameters, page4);
-            page2 = new OptionsPage(userParameters, page3);
-            page1 = new WelcomePage(page2);
+            exportPage = new ExportPage(userParameters, null, () => Header.Disable(), () => Header.Enable());
+            authPage = new AuthPage(userParameters, exportPage);
+            optionsPage = new OptionsPage(userParameters, authPage);
+            welcomePage = new WelcomePage(optionsPage);
 
             var version = Versions.GetMajorMinorVersion(Assembly.GetExecutingAssembly());
             // Header is initialised before the first navigation so its buttons work as soon as the
             // welcome page shows.
-            Header.Init(page1, page2, page3, page4, NavigationFrame.NavigationService, GetUserGuideUri(), version);
+            Header.Init(welcomePage, optionsPage, authPage, exportPage, NavigationFrame.NavigationService, GetUserGuideUri(), version);
 
-            NavigationFrame.Navigate(page1);
+            NavigationFrame.Navigate(welcomePage);
         }
 
         private static Uri GetUserGuideUri()

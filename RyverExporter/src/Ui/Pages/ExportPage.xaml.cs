@@ -41,11 +41,11 @@ namespace RyverExporter.Ui.Pages
             // export is running.
             Statistics = RunStatistics.CurrentInstance;
             InitializeComponent();
-            var assembly = Assembly.GetExecutingAssembly().GetName().Name.ToString();
+            var productName = Assembly.GetExecutingAssembly().GetName().Name;
             var version = Versions.GetFullVersion(Assembly.GetExecutingAssembly());
             // The banner is written once at construction, so it appears before any export output.
             Output.Add("RyExport, an independent exporter for Ryver shared collaboration data");
-            Output.Add(assembly + ", version " + version);
+            Output.Add(productName + ", version " + version);
             Output.AddBlankLine();
 
             // The limit is truncated to an integer for display.
@@ -127,14 +127,14 @@ namespace RyverExporter.Ui.Pages
             var exporter = new RyverExporter.Exporters.RyverExporter(Output, AssetFolderPath, Parameters);
             // A null result means construction failed and a message box has already been shown.
             // The caller then shows a second, organisation-name message.
-            var rest = CreateRyverApi(Parameters);
-            if (rest == null)
+            var api = CreateRyverApi(Parameters);
+            if (api == null)
             {
                 ReportApiCreationErrorToUser();
             }
             else
             {
-                await exporter.ExportAsync(rest, Window.GetWindow(this));
+                await exporter.ExportAsync(api, Window.GetWindow(this));
             }
         }
 
@@ -164,17 +164,17 @@ namespace RyverExporter.Ui.Pages
         {
             // Any exception from the constructor is reported and turned into a null return rather
             // than propagated.
-            RyverApi r = null;
+            RyverApi api = null;
             try
             {
-                r = new RyverApi(parameters);
+                api = new RyverApi(parameters);
             }
             catch (Exception e)
             {
                 var reason = "Unable to create a Ryver Api object. \nException: " + e.Message;
                 MessageBox.Show(Window.GetWindow(this), reason, "RyExport: Error", MessageBoxButton.OK, MessageBoxImage.Warning);
             }
-            return r;
+            return api;
         }
     }
 }
