@@ -84,14 +84,14 @@ namespace RyMember.Exporters
             // to this run's log.
             AttachmentDownloader.SetProgressOutputLog(this.progressOutputLog);
 
-            this.infoConverter = new RyExportLibrary.Helpers.JsonToHtmlTemplatedConverter(Assembly.GetExecutingAssembly(), embeddedTemplatePath, "ryver_info_template.mustache", TemplateLocation.EmbeddedResource);
-            this.topicsConverter = new RyExportLibrary.Helpers.JsonToHtmlTemplatedConverter(Assembly.GetExecutingAssembly(), embeddedTemplatePath, "ryver_topics_template.mustache", TemplateLocation.EmbeddedResource);
-            this.chatsConverter = new RyExportLibrary.Helpers.JsonToHtmlTemplatedConverter(Assembly.GetExecutingAssembly(), embeddedTemplatePath, "ryver_chats_template.mustache", TemplateLocation.EmbeddedResource);
-            this.taskBoardConverter = new RyExportLibrary.Helpers.JsonToHtmlTemplatedConverter(Assembly.GetExecutingAssembly(), embeddedTemplatePath, "ryver_taskboard_template.mustache", TemplateLocation.EmbeddedResource);
-            this.taskConverter = new RyExportLibrary.Helpers.JsonToHtmlTemplatedConverter(Assembly.GetExecutingAssembly(), embeddedTemplatePath, "ryver_task_template.mustache", TemplateLocation.EmbeddedResource);
-            this.commentsConverter = new RyExportLibrary.Helpers.JsonToHtmlTemplatedConverter(Assembly.GetExecutingAssembly(), embeddedTemplatePath, "ryver_comments_template.mustache", TemplateLocation.EmbeddedResource);
-            this.attachmentsListConverter = new RyExportLibrary.Helpers.JsonToHtmlTemplatedConverter(Assembly.GetExecutingAssembly(), embeddedTemplatePath, "ryver_attachments_template.mustache", TemplateLocation.EmbeddedResource);
-            this.userNotificationConverter = new RyExportLibrary.Helpers.JsonToHtmlTemplatedConverter(Assembly.GetExecutingAssembly(), embeddedTemplatePath, "ryver_usernotifications_template.mustache", TemplateLocation.EmbeddedResource);
+            this.infoConverter = new JsonToHtmlTemplatedConverter(Assembly.GetExecutingAssembly(), embeddedTemplatePath, "ryver_info_template.mustache", TemplateLocation.EmbeddedResource);
+            this.topicsConverter = new JsonToHtmlTemplatedConverter(Assembly.GetExecutingAssembly(), embeddedTemplatePath, "ryver_topics_template.mustache", TemplateLocation.EmbeddedResource);
+            this.chatsConverter = new JsonToHtmlTemplatedConverter(Assembly.GetExecutingAssembly(), embeddedTemplatePath, "ryver_chats_template.mustache", TemplateLocation.EmbeddedResource);
+            this.taskBoardConverter = new JsonToHtmlTemplatedConverter(Assembly.GetExecutingAssembly(), embeddedTemplatePath, "ryver_taskboard_template.mustache", TemplateLocation.EmbeddedResource);
+            this.taskConverter = new JsonToHtmlTemplatedConverter(Assembly.GetExecutingAssembly(), embeddedTemplatePath, "ryver_task_template.mustache", TemplateLocation.EmbeddedResource);
+            this.commentsConverter = new JsonToHtmlTemplatedConverter(Assembly.GetExecutingAssembly(), embeddedTemplatePath, "ryver_comments_template.mustache", TemplateLocation.EmbeddedResource);
+            this.attachmentsListConverter = new JsonToHtmlTemplatedConverter(Assembly.GetExecutingAssembly(), embeddedTemplatePath, "ryver_attachments_template.mustache", TemplateLocation.EmbeddedResource);
+            this.userNotificationConverter = new JsonToHtmlTemplatedConverter(Assembly.GetExecutingAssembly(), embeddedTemplatePath, "ryver_usernotifications_template.mustache", TemplateLocation.EmbeddedResource);
         }
 
         internal async Task ExportAsync(RyverApi api, Window parentWindow)
@@ -387,7 +387,7 @@ namespace RyMember.Exporters
 
         private void LogParameters(RyverApi api)
         {
-            var productName = Assembly.GetExecutingAssembly().GetName().Name.ToString();
+            var productName = Assembly.GetExecutingAssembly().GetName().Name;
             var productVersion = Versions.GetFullVersion(Assembly.GetExecutingAssembly());
 
             this.progressOutputLog.AddBlankLine();
@@ -456,9 +456,9 @@ namespace RyMember.Exporters
             this.progressOutputLog.Add("Ryver organisation display name: " + ryverInfo.Data.App.Prefs.OrganisationDisplayName);
             this.progressOutputLog.AddBlankLine();
             this.progressOutputLog.Add("Logged in user:");
-            this.progressOutputLog.Add("  User name: " + ryverInfo?.Data?.Me?.UserName?.ToString());
-            this.progressOutputLog.Add("  Description: " + ryverInfo?.Data?.Me?.Descriptor?.ToString());
-            this.progressOutputLog.Add("  Email address: " + ryverInfo?.Data?.Me?.EmailAddress?.ToString());
+            this.progressOutputLog.Add("  User name: " + ryverInfo?.Data?.Me?.UserName);
+            this.progressOutputLog.Add("  Description: " + ryverInfo?.Data?.Me?.Descriptor);
+            this.progressOutputLog.Add("  Email address: " + ryverInfo?.Data?.Me?.EmailAddress);
         }
 
         /// <summary>
@@ -480,10 +480,9 @@ namespace RyMember.Exporters
         /// </summary>
         private string WriteIndexFile(RyverInfo ryverInfo, long errorCount, string apiConnectionInfo)
         {
-            var filePath = indexFileName;
             this.progressOutputLog.AddBlankLine();
-            this.progressOutputLog.Add("Creating table of contents file: " + filePath);
-            var productName = Assembly.GetExecutingAssembly().GetName().Name.ToString();
+            this.progressOutputLog.Add("Creating table of contents file: " + indexFileName);
+            var productName = Assembly.GetExecutingAssembly().GetName().Name;
             var productVersion = Versions.GetFullVersion(Assembly.GetExecutingAssembly());
 
             // The starting capacity only reduces reallocation; the page can grow beyond it.
@@ -527,7 +526,7 @@ namespace RyMember.Exporters
             html.Append("</body>");
             html.Append("</html>");
 
-            return TextFileWriter.WriteTextFile(topLevelExportPath, filePath, html.ToString());
+            return TextFileWriter.WriteTextFile(topLevelExportPath, indexFileName, html.ToString());
         }
 
         private void AppendErrorNotificationHtml(long errorCount, StringBuilder html)
@@ -556,9 +555,9 @@ namespace RyMember.Exporters
             html.Append("<p>Date and time of export: " + this.dateTimeStamp + "</p>");
             html.Append("<p>Exported by user:</p>");
             html.Append("<ul>");
-            html.Append("  <li>User name: " + WebUtility.HtmlEncode(ryverInfo?.Data?.Me?.UserName?.ToString()) + "</li>");
-            html.Append("  <li>Description: " + WebUtility.HtmlEncode(ryverInfo?.Data?.Me?.Descriptor?.ToString()) + "</li>");
-            html.Append("  <li>Email address: " + WebUtility.HtmlEncode(ryverInfo?.Data?.Me?.EmailAddress?.ToString()) + "</li>");
+            html.Append("  <li>User name: " + WebUtility.HtmlEncode(ryverInfo?.Data?.Me?.UserName) + "</li>");
+            html.Append("  <li>Description: " + WebUtility.HtmlEncode(ryverInfo?.Data?.Me?.Descriptor) + "</li>");
+            html.Append("  <li>Email address: " + WebUtility.HtmlEncode(ryverInfo?.Data?.Me?.EmailAddress) + "</li>");
             html.Append("</ul>");
         }
 

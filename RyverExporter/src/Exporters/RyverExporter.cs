@@ -391,7 +391,7 @@ namespace RyverExporter.Exporters
 
         private void LogParameters(RyverApi api)
         {
-            string product = Assembly.GetExecutingAssembly().GetName().Name.ToString();
+            string product = Assembly.GetExecutingAssembly().GetName().Name;
             string version = Versions.GetFullVersion(Assembly.GetExecutingAssembly());
 
             progressOutputLog.AddBlankLine();
@@ -470,9 +470,9 @@ namespace RyverExporter.Exporters
             progressOutputLog.Add("Logged in user:");
             // The null-conditional chain makes a missing user field print an empty value rather
             // than throw. Note that line 391 above dereferences the same path without checks.
-            progressOutputLog.Add("  User name: " + ryverInfo?.Data?.Me?.UserName?.ToString());
-            progressOutputLog.Add("  Description: " + ryverInfo?.Data?.Me?.Descriptor?.ToString());
-            progressOutputLog.Add("  Email address: " + ryverInfo?.Data?.Me?.EmailAddress?.ToString());
+            progressOutputLog.Add("  User name: " + ryverInfo?.Data?.Me?.UserName);
+            progressOutputLog.Add("  Description: " + ryverInfo?.Data?.Me?.Descriptor);
+            progressOutputLog.Add("  Email address: " + ryverInfo?.Data?.Me?.EmailAddress);
         }
 
         private void ZipExportedFiles()
@@ -492,11 +492,10 @@ namespace RyverExporter.Exporters
         /// </summary>
         private string WriteIndexFile(RyverInfo ryverInfo, long errorCount, string apiConnectionInfo)
         {
-            string indexFileName = RyverExporter.indexFileName;
             progressOutputLog.AddBlankLine();
             progressOutputLog.Add("Creating table of contents file: " + indexFileName);
 
-            string product = Assembly.GetExecutingAssembly().GetName().Name.ToString();
+            string product = Assembly.GetExecutingAssembly().GetName().Name;
             string version = Versions.GetFullVersion(Assembly.GetExecutingAssembly());
 
             // The initial capacity of 10000 characters is only a sizing hint. The builder grows if
@@ -585,9 +584,9 @@ namespace RyverExporter.Exporters
             html.Append("<p>Date and time of export: " + dateTimeStamp + "</p>");
             html.Append("<p>Exported by user:</p>");
             html.Append("<ul>");
-            html.Append("  <li>User name: " + WebUtility.HtmlEncode(ryverInfo?.Data?.Me?.UserName?.ToString()) + "</li>");
-            html.Append("  <li>Description: " + WebUtility.HtmlEncode(ryverInfo?.Data?.Me?.Descriptor?.ToString()) + "</li>");
-            html.Append("  <li>Email address: " + WebUtility.HtmlEncode(ryverInfo?.Data?.Me?.EmailAddress?.ToString()) + "</li>");
+            html.Append("  <li>User name: " + WebUtility.HtmlEncode(ryverInfo?.Data?.Me?.UserName) + "</li>");
+            html.Append("  <li>Description: " + WebUtility.HtmlEncode(ryverInfo?.Data?.Me?.Descriptor) + "</li>");
+            html.Append("  <li>Email address: " + WebUtility.HtmlEncode(ryverInfo?.Data?.Me?.EmailAddress) + "</li>");
             html.Append("</ul>");
         }
 

@@ -38,7 +38,7 @@ namespace RyMember.Ui.Pages
             InitializeComponent();
 
             //Requires .Net 4.7.2. See https://github.com/dotnet/wpf/issues/111
-            var productName = Assembly.GetExecutingAssembly().GetName().Name.ToString();
+            var productName = Assembly.GetExecutingAssembly().GetName().Name;
             var fullVersion = Versions.GetFullVersion(Assembly.GetExecutingAssembly());
 
             Output.Add("RyMember, an independent exporter for Ryver members' personal data");
