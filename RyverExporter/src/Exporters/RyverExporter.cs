@@ -469,7 +469,7 @@ namespace RyverExporter.Exporters
             progressOutputLog.AddBlankLine();
             progressOutputLog.Add("Logged in user:");
             // The null-conditional chain makes a missing user field print an empty value rather
-            // than throw. Note that line 391 above dereferences the same path without checks.
+            // than throw. The display name line above reads ryverInfo.Data without these checks.
             progressOutputLog.Add("  User name: " + ryverInfo?.Data?.Me?.UserName);
             progressOutputLog.Add("  Description: " + ryverInfo?.Data?.Me?.Descriptor);
             progressOutputLog.Add("  Email address: " + ryverInfo?.Data?.Me?.EmailAddress);
